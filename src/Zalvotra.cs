@@ -10,7 +10,7 @@ namespace Zalvotra
         public static string cLogging = "report-zalvotradll.log";
         public static int nKleurSize = 0;
 
-        private static string VO2OPENXML(string cName, string cSheet, string cFileName, string cColwidth)
+        public static string VO2OPENXML(string cName, string cSheet, string cFileName, string cColwidth)
         {
             try
             {
