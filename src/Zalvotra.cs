@@ -12,6 +12,8 @@ namespace Zalvotra
 
         public static string VO2OPENXML(string cName, string cSheet, string cFileName, string cColwidth)
         {
+            DocumentFormat.OpenXml.Packaging.SpreadsheetDocument spreadsheet = null;
+
             try
             {
                 int nOffset = 0;
@@ -21,7 +23,7 @@ namespace Zalvotra
                 nOffset = 0;
                 System.Array columnWidths = Zalvotra.String2Array(cColwidth, ref nOffset);               
 
-                DocumentFormat.OpenXml.Packaging.SpreadsheetDocument spreadsheet = Excel.CreateWorkbook(cFileName);
+                spreadsheet = Excel.CreateWorkbook(cFileName);
 
                 if (spreadsheet == null) return "CreateWorkbook error: " + cFileName;
 
@@ -36,7 +38,8 @@ namespace Zalvotra
                 catch (System.Exception Ex)
                 {
                     // Errors are returned as text rather than thrown; an empty string means
-                    // success.
+                    // success. The workbook is closed first, so the file is not left locked.
+                    spreadsheet.Close();
                     return Ex.ToString() + Ex.StackTrace.ToString();
                 }
 
@@ -90,6 +93,16 @@ namespace Zalvotra
             }
             catch (System.Exception Ex)
             {
+                // Closing saves the parts again; when that save is what failed, the first error
+                // is the one returned.
+                try
+                {
+                    if (spreadsheet != null) spreadsheet.Close();
+                }
+                catch (System.Exception)
+                {
+                }
+
                 return Ex.ToString() + Ex.StackTrace.ToString();
             }
 

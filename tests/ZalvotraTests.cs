@@ -112,6 +112,12 @@ namespace Zalvotra.Tests
             // A flag that is not a number makes the cast throw; the exception comes back as text.
             cFileName = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.Guid.NewGuid() + ".xlsx");
             Xunit.Assert.Contains("InvalidCastException", Zalvotra.VO2OPENXML("Sheet1", "A0001A0001A0002N00011C00013", cFileName, "A0000"));
+            // The workbook is closed on the error, so the output file is not left locked.
+            System.IO.File.Open(cFileName, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.None).Dispose();
+
+            // A character that XML cannot hold fails the save in Close; that error too comes back as text.
+            cFileName = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.Guid.NewGuid() + ".xlsx");
+            Xunit.Assert.Contains("ArgumentException", Zalvotra.VO2OPENXML("Sheet1", "A0001A0001A0002C0001\u0001N00010", cFileName, "A0000"));
         } //VO2OPENXMLReturnsErrorsAsText
     } //class ZalvotraTests
 } //namespace Zalvotra.Tests
