@@ -40,7 +40,7 @@ namespace Zalvotra
                     // Errors are returned as text rather than thrown; an empty string means
                     // success. The workbook is closed first, so the file is not left locked.
                     spreadsheet.Close();
-                    return Ex.ToString() + Ex.StackTrace.ToString();
+                    return Ex.ToString() + Ex.StackTrace;
                 }
 
                 Excel.AddWorksheet(spreadsheet, cName);
@@ -79,7 +79,7 @@ namespace Zalvotra
                         else if (type == typeof(bool))
                             Excel.SetCellValue(spreadsheet, worksheet, col + 1, row + 1, (bool)cValue, nStyleIndex);
                         else if (cValue.ToString() != string.Empty || nStyleIndex > 0)
-                            Excel.SetCellValue(spreadsheet, worksheet, (uint)(col + 1), row + 1, cValue.ToString(), nStyleIndex + 5, true);
+                            Excel.SetCellValue(spreadsheet, worksheet, col + 1, row + 1, cValue.ToString(), nStyleIndex + 5, true);
                     } //col                                       
                 } //row
 
@@ -103,7 +103,7 @@ namespace Zalvotra
                 {
                 }
 
-                return Ex.ToString() + Ex.StackTrace.ToString();
+                return Ex.ToString() + Ex.StackTrace;
             }
 
         } //VO2OPENXML
@@ -387,7 +387,7 @@ namespace Zalvotra
                             break;
                         // Any unrecognised tag letter is read as plain text of the given length.
                         default:
-                            result.SetValue(cBuffer.Substring(nOffset + 5, nLenght).ToString(), nOut);
+                            result.SetValue(cBuffer.Substring(nOffset + 5, nLenght), nOut);
                             nOffset = nOffset + (nLenght + 5);
                             nOut++;
                             break;
