@@ -344,8 +344,7 @@ namespace Zalvotra
                 // the buffer ends early, the remaining slots stay null.
                 while (nOffset < cBuffer.Length && nOut < nRows)
                 {
-                    string type = "";
-                    type = cBuffer.Substring(nOffset, 1);
+                    string type = cBuffer.Substring(nOffset, 1);
                     nLenght = int.Parse(cBuffer.Substring(nOffset + 1, 4), System.Globalization.NumberStyles.HexNumber);
 
                     switch (type)
