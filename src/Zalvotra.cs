@@ -327,7 +327,7 @@ namespace Zalvotra
             System.Array result;
             int nOut = 0;
             int nRows = 0;
-            int nLenght = 0;
+            int nLength = 0;
 
             // Buffer format: an "A" tag, a 4-digit hex count, then that many items, each a
             // one-letter type tag, a 4-digit hex length and that many characters. For example
@@ -345,27 +345,27 @@ namespace Zalvotra
                 while (nOffset < cBuffer.Length && nOut < nRows)
                 {
                     string type = cBuffer.Substring(nOffset, 1);
-                    nLenght = int.Parse(cBuffer.Substring(nOffset + 1, 4), System.Globalization.NumberStyles.HexNumber);
+                    nLength = int.Parse(cBuffer.Substring(nOffset + 1, 4), System.Globalization.NumberStyles.HexNumber);
 
                     switch (type)
                     {
                         case "N":
                             // Numbers are parsed with the invariant culture, so the decimal
                             // separator is always '.' whatever the machine locale.
-                            result.SetValue(System.Convert.ToDouble(cBuffer.Substring(nOffset + 5, nLenght), System.Globalization.CultureInfo.InvariantCulture), nOut);
-                            nOffset = nOffset + (nLenght + 5);
+                            result.SetValue(System.Convert.ToDouble(cBuffer.Substring(nOffset + 5, nLength), System.Globalization.CultureInfo.InvariantCulture), nOut);
+                            nOffset = nOffset + (nLength + 5);
                             nOut++;
                             break;
                         case "L":
-                            result.SetValue(cBuffer.Substring(nOffset + 5, nLenght) == "T", nOut);
-                            nOffset = nOffset + (nLenght + 5);
+                            result.SetValue(cBuffer.Substring(nOffset + 5, nLength) == "T", nOut);
+                            nOffset = nOffset + (nLength + 5);
                             nOut++;
                             break;
                         case "D":
                             // A blank date (eight spaces) becomes an empty string, not a DateTime.
                             // VO2OPENXML then treats it as text, and it writes nothing unless the
                             // cell is flagged.
-                            if (cBuffer.Substring(nOffset + 5, nLenght) == "        ")
+                            if (cBuffer.Substring(nOffset + 5, nLength) == "        ")
                             {
                                 result.SetValue("", nOut);
                             }
@@ -373,9 +373,9 @@ namespace Zalvotra
                             {
                                 // Non-blank dates must be exactly yyyyMMdd; any other content
                                 // throws FormatException.
-                                result.SetValue(System.DateTime.ParseExact(cBuffer.Substring(nOffset + 5, nLenght), "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None), nOut);
+                                result.SetValue(System.DateTime.ParseExact(cBuffer.Substring(nOffset + 5, nLength), "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None), nOut);
                             }
-                            nOffset = nOffset + (nLenght + 5);
+                            nOffset = nOffset + (nLength + 5);
                             nOut++;
                             break;
                         // The nested call advances nOffset past the whole sub-array itself, so the
@@ -386,8 +386,8 @@ namespace Zalvotra
                             break;
                         // Any unrecognised tag letter is read as plain text of the given length.
                         default:
-                            result.SetValue(cBuffer.Substring(nOffset + 5, nLenght), nOut);
-                            nOffset = nOffset + (nLenght + 5);
+                            result.SetValue(cBuffer.Substring(nOffset + 5, nLength), nOut);
+                            nOffset = nOffset + (nLength + 5);
                             nOut++;
                             break;
                     } //switch
