@@ -38,8 +38,7 @@ namespace Zalvotra
                 catch (System.Exception Ex)
                 {
                     // Errors are returned as text rather than thrown; an empty string means
-                    // success. The workbook is closed first, so the file is not left locked.
-                    spreadsheet.Close();
+                    // success.
                     return Ex.ToString() + Ex.StackTrace;
                 }
 
@@ -93,8 +92,13 @@ namespace Zalvotra
             }
             catch (System.Exception Ex)
             {
-                // Closing saves the parts again; when that save is what failed, the first error
-                // is the one returned.
+                return Ex.ToString() + Ex.StackTrace;
+            }
+            finally
+            {
+                // Closes the workbook on every error exit, so the file is not left locked; after
+                // the Close above it does nothing. Closing saves the parts again, and when that
+                // save is what failed, the first error is the one returned.
                 try
                 {
                     if (spreadsheet != null) spreadsheet.Close();
@@ -102,8 +106,6 @@ namespace Zalvotra
                 catch (System.Exception)
                 {
                 }
-
-                return Ex.ToString() + Ex.StackTrace;
             }
 
         } //VO2OPENXML
